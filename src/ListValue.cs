@@ -350,7 +350,7 @@ namespace Agilent.Cdf.DataAccess
 			{
                 m_length = array.Length;
                 Type elementType = array.GetType().GetElementType();
-                int elementSize = Marshal.SizeOf(elementType);
+                int elementSize = Buffer.ByteLength(array) / array.Length;
                 // Each segment holds as many whole elements as fit in 65536 bytes, which keeps it
                 // under the 85k large-object size. For example, doubles (8 bytes) give 8192
                 // elements and 65536 bytes per segment.

@@ -23,6 +23,21 @@ namespace Agilent.Cdf.DataAccess.Tests
             yield return new object[] { LargeDoubles() };
         }
 
+        // Element sizes that differ from their marshalled sizes: char is 2 bytes, bool 1.
+        public static IEnumerable<object[]> FillBufferArrays()
+        {
+            foreach (object[] data in Arrays())
+                yield return data;
+            char[] chars = new char[100000];
+            for (int i = 0; i < chars.Length; ++i)
+                chars[i] = (char)('a' + i % 26);
+            yield return new object[] { chars };
+            bool[] bools = new bool[70000];
+            for (int i = 0; i < bools.Length; i += 3)
+                bools[i] = true;
+            yield return new object[] { bools };
+        }
+
         [Fact]
         public void WrapsArrays()
         {
@@ -76,7 +91,7 @@ namespace Agilent.Cdf.DataAccess.Tests
         }
 
         [Theory]
-        [MemberData(nameof(Arrays))]
+        [MemberData(nameof(FillBufferArrays))]
         public void FillBufferGivesTheArrayBytes(Array source)
         {
             var list = new ListValue(source);
