@@ -1,10 +1,7 @@
-using System;
-
 namespace Agilent.Cdf.DataAccess
 {
 	using System;
     using System.Collections;
-    using System.Runtime.InteropServices;
     using System.Runtime.Serialization;
 
 	/// <summary>
