@@ -175,10 +175,8 @@ namespace Agilent.Cdf.DataAccess
         {
             // Warning: for jagged buffers, this will allocate all the memory at once.
             Array result = Array.CreateInstance(ElementType, Length);
-            // Calling through ICollection lets a jagged buffer use its own segment-by-segment
-            // CopyTo.
-            ICollection coll = m_buffer;
-            coll.CopyTo(result, 0);
+            // A jagged buffer uses its own segment-by-segment CopyTo.
+            m_buffer.CopyTo(result, 0);
             return result;
         }
 
@@ -461,7 +459,6 @@ namespace Agilent.Cdf.DataAccess
 			public void CopyTo(Array array, int index)
 			{
 				int currIndex = index;
-				int remainingCount = Count;
 				// Each segment is copied whole, and the destination position advances by the full
 				// segment length. This is correct because only the final segment is shorter.
 				for (int i = 0; i < m_numSegments; ++i)
@@ -469,7 +466,6 @@ namespace Agilent.Cdf.DataAccess
 					Array segment = m_segments[i];
 					segment.CopyTo(array, currIndex);
 					currIndex += m_segmentLength;
-					remainingCount -= m_segmentLength;
 				}
 			}
 
