@@ -531,20 +531,20 @@ namespace Agilent.Cdf.DataAccess
 			{
 				private Array[] m_segments;
 				private Array m_segment;
-				private int m_index1;
-				private int m_index2;
+				private int m_segmentIndex;
+				private int m_elementIndex;
 
-				public Enumerator(JaggedBuffer listValue)
+				public Enumerator(JaggedBuffer buffer)
 				{
-					m_segments = listValue.m_segments;
+					m_segments = buffer.m_segments;
 					Reset();
 				}
 
 				public void Reset()
 				{
-					m_index1 = 0;
+					m_segmentIndex = 0;
 					// Starts before the first element, so the first MoveNext lands on index 0.
-					m_index2 = -1;
+					m_elementIndex = -1;
 					// Reads segment 0 without a check. That is sound because a JaggedBuffer always
 					// has one or more segments.
 					m_segment = m_segments[0];
@@ -554,7 +554,7 @@ namespace Agilent.Cdf.DataAccess
 				{
 					get
 					{
-						return m_segment.GetValue(m_index2);
+						return m_segment.GetValue(m_elementIndex);
 					}
 				}
 
@@ -566,17 +566,17 @@ namespace Agilent.Cdf.DataAccess
 					// When the current segment is used up, moves to the start of the next one.
 					// After the last segment, m_segment becomes null, so any further MoveNext
 					// keeps returning false.
-					if (++m_index2 >= m_segment.Length)
+					if (++m_elementIndex >= m_segment.Length)
 					{
-						if (++m_index1 >= m_segments.Length)
+						if (++m_segmentIndex >= m_segments.Length)
 						{
 							m_segment = null;
 							return false;
 						}
 						else
 						{
-							m_segment = m_segments[m_index1];
-							m_index2 = 0;
+							m_segment = m_segments[m_segmentIndex];
+							m_elementIndex = 0;
 						}
 					}
 					return true;
