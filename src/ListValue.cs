@@ -263,9 +263,9 @@ namespace Agilent.Cdf.DataAccess
 
 			// Space in the destination. The copy is the smaller of this and the bytes left after
 			// srcByteOffset.
-			int sizeOfData = Buffer.ByteLength(buffer);
-            int sizeOfRemainingBuffer = Buffer.ByteLength(dataBuffer) - srcByteOffset;
-			int minSize = Math.Min(sizeOfData, sizeOfRemainingBuffer);
+			int sizeOfBuffer = Buffer.ByteLength(buffer);
+            int sizeOfRemainingData = Buffer.ByteLength(dataBuffer) - srcByteOffset;
+			int minSize = Math.Min(sizeOfBuffer, sizeOfRemainingData);
 			// A zero-length destination, or an offset at or past the end of the data, copies
 			// nothing.
 			if (minSize <= 0)
