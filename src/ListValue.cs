@@ -15,7 +15,7 @@ namespace Agilent.Cdf.DataAccess
         private readonly Type m_elementType;
         private IList m_buffer;
 
-        readonly char[] s_separators = { ',', ' ' };
+        readonly char[] m_separators = { ',', ' ' };
       
 		/// <summary>
 		/// The caller has already determined the type of buffer to use. 
@@ -297,7 +297,7 @@ namespace Agilent.Cdf.DataAccess
         {
             // Dev 12 builds are breaking our ability to do serialization since the version number
             // defaults to the higher number. Stop that.
-            String[] parts = info.AssemblyName.Split(s_separators);
+            String[] parts = info.AssemblyName.Split(m_separators);
             // Keeps only the text before the first comma or space, which is the simple assembly
             // name. Version, culture and key parts are dropped from the stream.
             info.AssemblyName = parts[0];
